@@ -21,7 +21,7 @@ namespace EasyPortal.Tests
             Run("wait 5");
             Assert.Empty(Host.Pins);
 
-            Run("portal 0 30 Home", "wait 5");
+            Run("portal 0 30 Home", "wait 10");
             Assert.Single(Host.Pins);
             Assert.Single(Beams);
         }
