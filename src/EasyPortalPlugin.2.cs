@@ -63,6 +63,8 @@ namespace EasyPortal
         private Harmony _harmony;
         private float _scanTimer;
         private static readonly List<ActivePortal> Actives = new List<ActivePortal>();
+        // 高亮已到时、人还在范围内的门（实例 id）：RehighlightOnRedetect 关时不再重新点亮，离开范围才忘掉
+        private static readonly HashSet<int> Spent = new HashSet<int>();
 
         internal class ActivePortal
         {
@@ -359,6 +361,8 @@ namespace EasyPortal
                 });
             }
 
+            Spent.RemoveWhere(id => !hits.Exists(x => x.Id == id));
+
             // ---- 2) 「传送门群」整体跳过的判定（同一片里门数达到 ClusterSkipMin 的不标记） ----
             bool[] clusterSkip = ComputeClusterSkips(hits);
 
@@ -396,8 +400,8 @@ namespace EasyPortal
                 var active = FindActive(h.Id);
                 // Only the first detection sets ExpireAt. Repeat detections refresh the tag, and
                 // they reset the timer only when Rehighlight is on. Otherwise a gate stays dark
-                // after ActiveSeconds until it leaves Actives and is detected again.
-                if (active == null)
+                // after ActiveSeconds until it leaves the radius and is detected again.
+                if (active == null && !Spent.Contains(h.Id))
                 {
                     active = new ActivePortal
                     {
@@ -415,7 +419,7 @@ namespace EasyPortal
                     if (Verbose.Value)
                         Log.LogInfo($"探测到传送门「{h.Tag}」@ {h.Pos.x:0},{h.Pos.z:0}（{h.Distance:0.#} 米）");
                 }
-                else
+                else if (active != null)
                 {
                     // 已高亮的门：只更新标签。**默认不重新计时** —— 否则站在自己门口一直
                     // 不离开就永远不熄灭（见 RehighlightOnRedetect 的说明）。
@@ -526,6 +530,7 @@ namespace EasyPortal
                 bool gone = a.Portal == null || now > a.ExpireAt;
                 if (gone)
                 {
+                    if (a.Portal != null && !Rehighlight.Value) Spent.Add(a.Id);
                     PortalHighlight.Destroy(a.Id);
                     Actives.RemoveAt(i);
                     continue;

@@ -98,6 +98,8 @@ namespace EasyPortal
         /// Static and shared by Scan, TickActives and OnGUI, which all run on Unity's main thread.
         /// </summary>
         private static readonly List<ActivePortal> Actives = new List<ActivePortal>();
+        // 高亮已到时、人还在范围内的门（实例 id）：RehighlightOnRedetect 关时不再重新点亮，离开范围才忘掉
+        private static readonly HashSet<int> Spent = new HashSet<int>();
 
         // 每轮扫描产出的命中记录（供「整体跳过」聚类判定使用）
         internal class PortalHit
@@ -264,7 +266,7 @@ namespace EasyPortal
                 // check have nothing to work with.
                 if (SkipAlreadyPinned.Value && _nviewField == null)
                     Log.LogError("  !! 反射不到 TeleportWorld.m_nview —— 「已标记不重复」与「传送门被拆自动删图钉」都不会生效");
-                if (SkipAlreadyPinned.Value && LabelBackground.Value == "Box" &&
+                if (LabelBackground.Value == "Box" &&
                     LabelBoxColor.Value.Length == 0)
                     Log.LogWarning("  !! LabelBoxColor 为空，底块会用默认色");
             }
@@ -504,6 +506,8 @@ namespace EasyPortal
                 });
             }
 
+            Spent.RemoveWhere(id => !hits.Exists(x => x.Id == id));
+
             // —— 「已标记就不再重复检测」配套的检查：判断「已标记的门」是否已被拆掉。
             // 放在过滤【之前】做：此时范围内门的**全集**还在（未被群聚跳过等逻辑过滤掉），
             // 用这份全集判定才不会误删真门的记忆。
@@ -601,7 +605,7 @@ namespace EasyPortal
                 // highlight, beam and light of one loaded object together.
                 ActivePortal ap = FindActive(h.Id);
 
-                if (ap == null)
+                if (ap == null && !Spent.Contains(h.Id))
                 {
                     // 新出现的（这就是「探测到」那一刻）：高亮
                     ap = new ActivePortal
@@ -627,7 +631,7 @@ namespace EasyPortal
                     if (Verbose.Value)
                         Log.LogInfo($"探测到传送门「{h.Tag}」@ {h.Pos.x:0},{h.Pos.z:0}（{h.Distance:0.#} 米）");
                 }
-                else
+                else if (ap != null)
                 {
                     // 还在范围内：标签可能发生变化，刷新一下；
                     // 是否续高亮随 RehighlightOnRedetect（默认 false = 每个门只标一次）
@@ -762,6 +766,7 @@ namespace EasyPortal
                 // 对象已销毁 or 时间到 → 撤销
                 if (ap.Portal == null || now > ap.ExpireAt)
                 {
+                    if (ap.Portal != null && !Rehighlight.Value) Spent.Add(ap.Id);
                     PortalHighlight.Destroy(ap.Id);
                     Actives.RemoveAt(i);
                     continue;

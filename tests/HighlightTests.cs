@@ -36,11 +36,15 @@ namespace EasyPortal.Tests
         [Theory]
         [InlineData(false, 0)]
         [InlineData(true, 1)]
-        public void PortalStillInRange_IsHighlightedAgainOnlyWithRehighlightOn(bool rehighlight, int beams)
+        public void PortalStillInRange_StaysLitOnlyWithRehighlightOn_AndIsLitAgainAfterComingBack(bool rehighlight, int beams)
         {
             Run("load", "set [4 - Map Pin] SkipAlreadyPinned = false",
                 "set [1 - Detection] RehighlightOnRedetect = " + rehighlight, "portal 0 30 Home", "wait 15.125");
             Assert.Equal(beams, Beams.Length);
+            Run("wait 10");
+            Assert.Equal(beams, Beams.Length);
+            Run("player 0 200", "wait 5", "player 0 0", "wait 5");
+            Assert.Single(Beams);
         }
 
         [Fact]
