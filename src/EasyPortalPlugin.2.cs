@@ -214,7 +214,7 @@ namespace EasyPortal
         {
             // The check runs after patching and counts prefixes and postfixes on
             // TeleportWorld.Awake. Zero means detection relies only on the fallback scan.
-            var targets = new System.Collections.Generic.List<System.Reflection.MethodBase>();
+            var targets = new List<System.Reflection.MethodBase>();
             var awake = AccessTools.Method(typeof(TeleportWorld), "Awake");
             if (awake == null) Log.LogError("  !! 找不到 TeleportWorld.Awake，传送门探测不会生效（游戏版本可能变了）");
             else targets.Add(awake);

@@ -520,7 +520,7 @@ namespace EasyPortal
             // portal with a resolvable id, tagged or not.
             if (SkipAlreadyPinned.Value)
             {
-                List<System.Collections.Generic.KeyValuePair<ZDOID, PortalTracker.Entry>> gone =
+                List<KeyValuePair<ZDOID, PortalTracker.Entry>> gone =
                     PortalTracker.FindVanished(center, r, seenIds);
                 for (int g = 0; g < gone.Count; g++)
                 {
