@@ -311,11 +311,11 @@ namespace EasyPortal
         private void VerifyPatches()
         {
             List<System.Reflection.MethodBase> targets = new List<System.Reflection.MethodBase>();
-            var teleportMethod = AccessTools.Method(typeof(TeleportWorld), "Awake");
-            if (teleportMethod == null)
+            var awake = AccessTools.Method(typeof(TeleportWorld), "Awake");
+            if (awake == null)
                 Log.LogError("  !! 找不到 TeleportWorld.Awake，传送门探测不会生效（游戏版本可能变了）");
             else
-                targets.Add(teleportMethod);
+                targets.Add(awake);
 
             Log.LogInfo("---- 补丁挂载自检 ----");
             for (int i = 0; i < targets.Count; i++)
